@@ -1,0 +1,11 @@
+using Belveza.Security;
+using Belveza.Security.KeePass;
+
+namespace BriroTor.Tokens
+{
+    public enum TokenDuplicateCheck
+    {
+        None = 0,
+        UserName = 1
+    }
+}
