@@ -136,6 +136,7 @@ namespace Belveza.Security.KeePass
                 if (!string.IsNullOrEmpty(entry.Notes)) pwEntry.Strings.Set("Notes", new ProtectedString(db.MemoryProtection.ProtectNotes, entry.Notes));
             }
             db.Save(null);
+            this.entries = null;
         }
     }
 

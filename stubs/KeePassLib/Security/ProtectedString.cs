@@ -1,0 +1,21 @@
+// Stand-in for KeePassLib's ProtectedString (see ../PwDatabase.cs): the value is kept as it is.
+namespace KeePassLib.Security
+{
+    public class ProtectedString
+    {
+        private readonly string value;
+
+        public ProtectedString(bool enableProtection, string value)
+        {
+            IsProtected = enableProtection;
+            this.value = value;
+        }
+
+        public bool IsProtected { get; private set; }
+
+        public string ReadString()
+        {
+            return value ?? string.Empty;
+        }
+    }
+}
