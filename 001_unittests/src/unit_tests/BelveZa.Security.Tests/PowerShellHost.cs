@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Diagnostics;
 using System.IO;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
@@ -27,6 +28,23 @@ namespace BelveZa.Security.Tests
         public static string NewDirectory()
         {
             return Directory.CreateTempSubdirectory("belveza-tests-").FullName;
+        }
+
+        /// <summary>
+        /// Runs a program of the machine and returns its output; throws with its error output when it fails.
+        /// </summary>
+        public static string RunTool(string fileName, params string[] arguments)
+        {
+            ProcessStartInfo startInfo = new ProcessStartInfo(fileName, arguments) { RedirectStandardOutput = true, RedirectStandardError = true };
+            using (Process process = Process.Start(startInfo))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                string error = process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                if (process.ExitCode != 0)
+                    throw new InvalidOperationException(fileName + " failed: " + error + output);
+                return output;
+            }
         }
     }
 }
