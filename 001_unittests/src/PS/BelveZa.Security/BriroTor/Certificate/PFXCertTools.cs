@@ -95,7 +95,7 @@ namespace BriroTor.Certificate
                 sb.SetUseDerEncoding(true);
                 Pkcs12Store store = sb.Build();
 
-                RSACryptoServiceProvider prov = (RSACryptoServiceProvider)cert.PrivateKey;
+                RSA prov = cert.GetRSAPrivateKey();
                 var rp = DotNetUtilities.GetRsaKeyPair(prov);
                 store.SetKeyEntry(name, new AsymmetricKeyEntry(rp.Private), chainEntries.ToArray());
 
@@ -197,7 +197,7 @@ namespace BriroTor.Certificate
         }
     }
 
-    [Cmdlet(VerbsData.Join, "PFXCertificates")]
+    [Cmdlet(VerbsCommon.Join, "PFXCertificates")]
     public class JoinPFXCertificatesCmd : PSCmdlet
     {
         [Parameter]
