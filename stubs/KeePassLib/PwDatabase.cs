@@ -1,6 +1,7 @@
 // Stand-in for KeePassLib (KeePass's library), which no registry serves for .NET Core.
 // It holds only what Belveza.Security.KeePass calls. Its files are its own format, not KeePass's (.kdbx):
 // the entries encrypted with a key derived from the master password (see KeePassLib.Cryptography.CryptoUtil).
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -51,9 +52,10 @@ namespace KeePassLib
             MemoryStream data = new MemoryStream();
             using (BinaryWriter writer = new BinaryWriter(data, Encoding.UTF8))
             {
+                List<PwEntry> entries = RootGroup.GetEntries(true);
                 writer.Write(RootGroup.Name);
-                writer.Write(RootGroup.GetEntries(true).Count);
-                foreach (PwEntry entry in RootGroup.GetEntries(true))
+                writer.Write(entries.Count);
+                foreach (PwEntry entry in entries)
                 {
                     writer.Write(entry.Uuid.UuidBytes);
                     writer.Write(entry.Strings.Count);

@@ -7,11 +7,8 @@ namespace KeePassLib.Security
 
         public ProtectedString(bool enableProtection, string value)
         {
-            IsProtected = enableProtection;
             this.value = value;
         }
-
-        public bool IsProtected { get; private set; }
 
         public string ReadString()
         {
