@@ -111,7 +111,7 @@ namespace Belveza.Security.KeePass
                 }
                 if (entry.UUID == null)
                 {
-                    var existingEntry = existingEntries.SingleOrDefault(i => string.Compare(i.UserName, entry.UserName, true) == 0);
+                    var existingEntry = existingEntries.FirstOrDefault(i => string.Compare(i.UserName, entry.UserName, true) == 0);
                     if(existingEntry != null)
                     {
                         uuid = existingEntry.UUID;

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using BriroTor.Certificate;
@@ -44,6 +45,9 @@ namespace BelveZa.Security.Tests
             Assert.Equal(new X509Certificate2(Path.Combine(Authority.Value, "root.cer")).Thumbprint, loaded.RootCertificate.Thumbprint);
             Assert.Equal(2, loaded.IntermediateCertificates.Count);
             Assert.Equal("Test CA", loaded.Name);
+
+            PowerShellHost.Run($"Set-Location '{Authority.Value}'; New-CADeviceCertificate -DeviceName web2");
+            Assert.Equal("CN=Test CA Intermediate 1", new X509Certificate2(Path.Combine(Authority.Value, "web2.cer")).Issuer);
         }
 
         [Fact]
@@ -61,7 +65,7 @@ namespace BelveZa.Security.Tests
                 caStore.Add(intermediate);
                 try
                 {
-                    PowerShellHost.Run($"Export-PFXCertificates -PFXFileName '{pfx}' -Password '' -Certificate -PrivateKey -Chain");
+                    PowerShellHost.Run($"Export-PFXCertificates -PFXFileName '{pfx}' -Certificate -PrivateKey -Chain");
                 }
                 finally
                 {
@@ -116,28 +120,40 @@ namespace BelveZa.Security.Tests
         [Fact]
         public void TestEndpointCertificateChecksTheServerCertificateAndReportsConnectionErrors()
         {
-            X509Certificate2 serverCertificate = new X509Certificate2(Path.Combine(Authority.Value, "web1.pfx"), string.Empty);
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            Task server = Task.Run(() =>
+            int port = 0;
+            CertificateValidationResult Serve(X509Certificate2 serverCertificate)
             {
-                using (TcpClient client = listener.AcceptTcpClient())
-                using (SslStream stream = new SslStream(client.GetStream()))
+                TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                Task server = Task.Run(() =>
                 {
-                    stream.AuthenticateAsServer(serverCertificate);
-                }
-            });
+                    using (TcpClient client = listener.AcceptTcpClient())
+                    using (SslStream stream = new SslStream(client.GetStream()))
+                    {
+                        stream.AuthenticateAsServer(serverCertificate);
+                    }
+                });
+                var served = (CertificateValidationResult)PowerShellHost.Run($"Test-EndpointCertificate -URL https://127.0.0.1:{port}").Single().BaseObject;
+                server.Wait();
+                listener.Stop();
+                return served;
+            }
 
-            var result = (CertificateValidationResult)PowerShellHost.Run($"Test-EndpointCertificate -URL https://127.0.0.1:{port}").Single().BaseObject;
-            server.Wait();
-            listener.Stop();
-
+            X509Certificate2 web1 = new X509Certificate2(Path.Combine(Authority.Value, "web1.pfx"), string.Empty);
+            var result = Serve(web1);
             Assert.Equal(CertificateValidationCode.VerificationFail, result.Code);
-            Assert.Equal(serverCertificate.Thumbprint, new X509Certificate2(result.Certificate).Thumbprint);
+            Assert.Equal(web1.Thumbprint, new X509Certificate2(result.Certificate).Thumbprint);
             Assert.InRange(result.ValidForNextNDays, 729, 731);
 
-            var refused = (CertificateValidationResult)PowerShellHost.Run($"Test-EndpointCertificate -URL https://127.0.0.1:{port}").Single().BaseObject;
+            using (RSA key = RSA.Create(2048))
+            {
+                var expired = Serve(new CertificateRequest("CN=expired", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now.AddDays(-10), DateTimeOffset.Now.AddDays(-1)));
+                Assert.Equal(CertificateValidationCode.VerificationFail | CertificateValidationCode.DateFail, expired.Code);
+                Assert.NotEqual(CertificateValidationCode.Error, expired.Code);
+            }
+
+            var refused = (CertificateValidationResult)PowerShellHost.Run($"Test-EndpointCertificate -URL https://127.0.0.1:{port} -UserName u -Password p -UseDefaultCredentials").Single().BaseObject;
             Assert.Equal(CertificateValidationCode.Error, refused.Code);
             Assert.IsType<SocketException>(refused.Exception);
         }

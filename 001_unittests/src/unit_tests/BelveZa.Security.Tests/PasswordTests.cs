@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -11,7 +12,7 @@ namespace BelveZa.Security.Tests
         [Fact]
         public void NewPasswordIsWithinLengthHoldsEachClassAndDiffers()
         {
-            var passwords = PowerShellHost.Run("1..20 | ForEach-Object { New-Password -MinLength 16 -MaxLength 20 }").Select(i => i.ToString()).ToList();
+            var passwords = PowerShellHost.Run("1..20 | ForEach-Object { New-Password -MinLength 16 -MaxLength 20 -Complex -UpperCase -LowerCase }").Select(i => i.ToString()).ToList();
 
             Assert.All(passwords, password =>
             {
@@ -22,6 +23,8 @@ namespace BelveZa.Security.Tests
                 Assert.Matches("[^A-Za-z0-9]", password);
             });
             Assert.Equal(20, passwords.Distinct().Count());
+            Assert.Matches("^[0-9]{16}$", PowerShellHost.Run("New-Password -MinLength 16 -MaxLength 16").Single().ToString());
+            Assert.Matches("^(?=.*[A-Z])[0-9A-Z]{16}$", PowerShellHost.Run("New-Password -MinLength 16 -MaxLength 16 -UpperCase").Single().ToString());
         }
 
         [Fact]
@@ -46,6 +49,9 @@ namespace BelveZa.Security.Tests
                 db.SetEntry("bob", "changed");
                 Assert.Equal("changed", db.GetEntry("bob").Password);
                 Assert.Equal(3, db.GetEntries(false).Length);
+                db.WriteEntries(new List<KeePassEntry> { new KeePassEntry { UserName = "dave", Password = "one" }, new KeePassEntry { UserName = "dave", Password = "two" } });
+                db.SetEntry("dave", "three");
+                Assert.Equal("three", db.GetEntry("dave").Password);
             }
             Assert.ThrowsAny<CryptographicException>(() => new KeePassDBHelper(file, "wrong"));
         }

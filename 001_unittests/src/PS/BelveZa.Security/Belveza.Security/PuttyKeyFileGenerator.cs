@@ -16,8 +16,6 @@ namespace Belveza.Security
 
         public static PuttyKeyResult RSAToPuttyPrivateKey(RSACryptoServiceProvider rsa, string comment, string id)
         {
-            if (rsa == null)
-                rsa = new RSACryptoServiceProvider(2048);
             RSAParameters key = rsa.ExportParameters(true);
             byte[] publicBlob = Blob(Encoding.ASCII.GetBytes(Algorithm), MpInt(key.Exponent), MpInt(key.Modulus));
             byte[] privateBlob = Blob(MpInt(key.D), MpInt(key.P), MpInt(key.Q), MpInt(key.InverseQ));

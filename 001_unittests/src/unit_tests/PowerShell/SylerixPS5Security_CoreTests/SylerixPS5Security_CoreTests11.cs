@@ -27,11 +27,11 @@ namespace BriroTor.Passwords
             base.ProcessRecord();
             PasswordGenerator generator = new PasswordGenerator(null, null, true, true, true, null);
             if (!Complex.ToBool())
-                generator.Complex(true);
+                generator.Complex(false);
             if (!UpperCase.ToBool())
-                generator.UpperCase(true);
+                generator.UpperCase(false);
             if (!LowerCase.ToBool())
-                generator.LowerCase(true);
+                generator.LowerCase(false);
             if (MinLength.HasValue)
                 generator.Minimum = MinLength.Value;
             if (MaxLength.HasValue)

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 
 namespace BriroTor.Jvm
@@ -76,7 +77,7 @@ namespace BriroTor.Jvm
             string assemblyDir = Path.GetDirectoryName(typeof(ELOPasswordGeneratorStub).Assembly.Location);
             if (string.IsNullOrEmpty(libPath))
                 libPath = Path.Combine(Path.GetDirectoryName(assemblyDir), "jarFiles");
-            string[] jarFiles = Directory.GetFiles(Path.Combine(assemblyDir, "jarFiles"));
+            string[] jarFiles = Directory.GetFiles(libPath);
             string result = null;
 
             arguments.Append("-cp \"" + string.Join(";", jarFiles) + "\"");
@@ -96,14 +97,16 @@ namespace BriroTor.Jvm
 
             using (Process process = Process.Start(startInfo))
             {
+                Task<string> errorReader = process.StandardError.ReadToEndAsync();
+                string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 if (process.ExitCode == 0)
                 {
-                    result = process.StandardOutput.ReadToEnd().Trim();
+                    result = output.Trim();
                 }
                 else
                 {
-                    string errorText = process.StandardError.ReadToEnd();
+                    string errorText = errorReader.Result;
                     throw new Exception("Unexpected exit code: " + process.ExitCode.ToString() + ", command line " + commandLine + ", error text " + errorText);
                 }
             }
@@ -119,7 +122,7 @@ namespace BriroTor.Jvm
             string assemblyDir = Path.GetDirectoryName(typeof(ELOPasswordGeneratorStub).Assembly.Location);
             if (string.IsNullOrEmpty(libPath))
                 libPath = Path.Combine(Path.GetDirectoryName(assemblyDir), "jarFiles");
-            string[] jarFiles = Directory.GetFiles(Path.Combine(assemblyDir, "jarFiles"));
+            string[] jarFiles = Directory.GetFiles(libPath);
             string result = null;
 
             arguments.Append("-cp \"" + string.Join(";", jarFiles) + "\"");
@@ -153,14 +156,16 @@ namespace BriroTor.Jvm
 
             using (Process process = Process.Start(startInfo))
             {
+                Task<string> errorReader = process.StandardError.ReadToEndAsync();
+                string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 if (process.ExitCode == 0)
                 {
-                    result = process.StandardOutput.ReadToEnd().Trim();
+                    result = output.Trim();
                 }
                 else
                 {
-                    string errorText = process.StandardError.ReadToEnd();
+                    string errorText = errorReader.Result;
                     throw new Exception("Unexpected exit code: " + process.ExitCode.ToString() + ", command line " + commandLine + ", error text " + errorText);
                 }
             }

@@ -20,7 +20,7 @@ namespace BriroTor.Putty
         protected override void ProcessRecord()
         {
             base.ProcessRecord();
-            RSACryptoServiceProvider rsa = null;
+            RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(2048);
             PuttyKeyResult puttyKeyResult = PuttyKeyFileGenerator.RSAToPuttyPrivateKey(rsa, "imported-key", Id);
             if (!string.IsNullOrEmpty(FileName))
             {

@@ -10,7 +10,7 @@ namespace BriroTor.Certificate
         OK = 0,
         VerificationFail = 0x01,
         DateFail = 0x02,
-        Error = 0x03
+        Error = 0x04
     }
 
     public class CertificateValidationResult
@@ -31,8 +31,11 @@ namespace BriroTor.Certificate
     {
         [Parameter(Mandatory = false, HelpMessage = "LDAP or HTTP URL")]
         public string URL { get; set; }
+        [Parameter(Mandatory = false)]
         public string UserName { get; set; }
+        [Parameter(Mandatory = false)]
         public string Password { get; set; }
+        [Parameter(Mandatory = false)]
         public SwitchParameter UseDefaultCredentials { get; set; }
 
         protected override void ProcessRecord()

@@ -99,7 +99,7 @@ namespace BriroTor.Certificate
                 var rp = DotNetUtilities.GetRsaKeyPair(prov);
                 store.SetKeyEntry(name, new AsymmetricKeyEntry(rp.Private), chainEntries.ToArray());
 
-                string pwd = Password;
+                string pwd = Password ?? string.Empty;
                 using (var fout = new FileStream(outfile, FileMode.Create, FileAccess.Write))
                 {
                     store.Save(fout, pwd.ToCharArray(), new SecureRandom());
@@ -301,6 +301,11 @@ namespace BriroTor.Certificate
 
             if (string.IsNullOrEmpty(DeviceName))
                 DeviceName = Environment.MachineName;
+            if (Authority == null)
+            {
+                Authority = new CACertificateAuthority(SessionState.Path.CurrentFileSystemLocation.Path, null, null);
+                Authority.Init(null, false);
+            }
 
             Authority.MakeDeviceCertificate(DeviceName, IntermediateIndex, null, null, false);
         }
