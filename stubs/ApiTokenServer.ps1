@@ -6,7 +6,7 @@ param(
     [string]$DatabaseFile = 'tokens.json',
     [string]$Prefix = 'http://127.0.0.1:8080/',
     [string]$TokenHeader = 'X-API-Token',
-    [string]$ModulePath = (Join-Path $PSScriptRoot '../001_unittests/src/PS/BelveZa.Security/bin/Debug/netstandard2.0/BelveZa.Security.dll')
+    [string]$ModulePath = (Join-Path $PSScriptRoot '../src/PS/BelveZa.Security/bin/Debug/netstandard2.0/BelveZa.Security.dll')
 )
 Import-Module $ModulePath
 $listener = [System.Net.HttpListener]::new()

@@ -11,7 +11,7 @@ namespace BelveZa.Security.Tests
         [Fact]
         public void SignFileSignsAPEFileWithThePFXCertificate()
         {
-            string stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../../../stubs"));
+            string stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../../stubs"));
             Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             string directory = PowerShellHost.NewDirectory();
             string pfx = Path.Combine(directory, "signer.pfx");
