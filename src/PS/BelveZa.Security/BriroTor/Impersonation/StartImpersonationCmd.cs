@@ -20,7 +20,7 @@ namespace BriroTor.Impersonation
         {
             base.ProcessRecord();
             ImpersonateUser handle = new ImpersonateUser(UserName, Password, null, NetworkOnly.ToBool(), null);
-            SessionState.PSVariable.Set(new PSVariable("SylerixImpersonationHandle", handle, ScopedItemOptions.AllScope));
+            SessionState.PSVariable.Set(new PSVariable(ImpersonationGlobals.VAR_NAME_IMPERSONATION_HANDLE, handle, ScopedItemOptions.AllScope));
             WriteObject(handle);
         }
     }

@@ -15,7 +15,7 @@ namespace BriroTor.Impersonation
             bool fromSession = false;
             if (Handle == null)
             {
-                Handle = SessionState.PSVariable.GetValue("SylerixImpersonationHandle", null) as ImpersonateUser;
+                Handle = SessionState.PSVariable.GetValue(ImpersonationGlobals.VAR_NAME_IMPERSONATION_HANDLE, null) as ImpersonateUser;
                 if (Handle != null)
                     fromSession = true;
             }
@@ -24,7 +24,7 @@ namespace BriroTor.Impersonation
                 WriteVerbose("Stopping impersonation for user ");
                 Handle.Dispose();
                 if (fromSession)
-                    SessionState.PSVariable.Remove("SylerixImpersonationHandle");
+                    SessionState.PSVariable.Remove(ImpersonationGlobals.VAR_NAME_IMPERSONATION_HANDLE);
             }
         }
     }
