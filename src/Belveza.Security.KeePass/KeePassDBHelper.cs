@@ -42,10 +42,9 @@ namespace Belveza.Security.KeePass
         }
         public KeePassEntry[] GetEntries(bool refresh = false)
         {
-            if ((entries == null) | refresh)
+            if (entries == null || refresh)
             {
-                var raw = db.RootGroup.GetEntries(true);
-                var selected = raw.Select(entry => new KeePassEntry
+                entries = db.RootGroup.GetEntries(true).Select(entry => new KeePassEntry
                 {
                     Group = entry.ParentGroup.Name,
                     Title = entry.Strings.ReadSafe("Title"),
@@ -55,16 +54,13 @@ namespace Belveza.Security.KeePass
                     Notes = entry.Strings.ReadSafe("Notes"),
                     UUID = entry.Uuid
 
-                });
-                entries = selected.ToArray();
+                }).ToArray();
             }
             return entries;
         }
         public KeePassEntry GetEntry(string userName, bool ignoreCase = true)
         {
-            var entries = GetEntries(false);
-            var result = entries.FirstOrDefault(i => string.Compare(i.UserName, userName, ignoreCase) == 0);
-            return result;
+            return GetEntries(false).FirstOrDefault(i => string.Compare(i.UserName, userName, ignoreCase) == 0);
         }
 
         public void SetEntry(string userName, string password)
@@ -90,7 +86,7 @@ namespace Belveza.Security.KeePass
         {
             if (entry != null)
             {
-                WriteEntries(new List<KeePassEntry>(new KeePassEntry[] {entry}));
+                WriteEntries(new List<KeePassEntry> { entry });
             }
             else
             {

@@ -52,8 +52,7 @@ namespace BriroTor.Certificate
             {
                 result = CertificateValidationCode.OK;
 
-                bool verifyResult = cert.Verify();
-                if (!verifyResult)
+                if (!cert.Verify())
                     result |= CertificateValidationCode.VerificationFail;
 
                 DateTime dtNow = DateTime.Now;

@@ -1,16 +1,5 @@
-using Org.BouncyCastle.Asn1;
-using Org.BouncyCastle.Asn1.Sec;
-using Org.BouncyCastle.Asn1.X9;
-using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Encodings;
-using Org.BouncyCastle.Crypto.Engines;
-using Org.BouncyCastle.Crypto.Modes;
-using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Crypto.Paddings;
-using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
 using Belveza.Security;
 using Belveza.Security.Certificates;
 using BriroTor.Jvm;
@@ -18,15 +7,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Management.Automation;
-using System.Security.Cryptography;
-using System.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.ComponentModel.Design.Serialization;
 using System.Diagnostics;
-using static System.Net.WebRequestMethods;
-using File = System.IO.File;
-using Org.BouncyCastle.Security.Certificates;
 
 namespace BriroTor.Certificate
 {
@@ -91,18 +74,16 @@ namespace BriroTor.Certificate
                 }
                 string outfile = Path.Combine(destinationDir, "full.pfx");
 
-                Pkcs12StoreBuilder sb = new Pkcs12StoreBuilder();
-                sb.SetUseDerEncoding(true);
-                Pkcs12Store store = sb.Build();
+                Pkcs12StoreBuilder storeBuilder = new Pkcs12StoreBuilder();
+                storeBuilder.SetUseDerEncoding(true);
+                Pkcs12Store store = storeBuilder.Build();
 
-                RSA prov = cert.GetRSAPrivateKey();
-                var rp = DotNetUtilities.GetRsaKeyPair(prov);
-                store.SetKeyEntry(name, new AsymmetricKeyEntry(rp.Private), chainEntries.ToArray());
+                var keyPair = DotNetUtilities.GetRsaKeyPair(cert.GetRSAPrivateKey());
+                store.SetKeyEntry(name, new AsymmetricKeyEntry(keyPair.Private), chainEntries.ToArray());
 
-                string pwd = Password ?? string.Empty;
                 using (var fout = new FileStream(outfile, FileMode.Create, FileAccess.Write))
                 {
-                    store.Save(fout, pwd.ToCharArray(), new SecureRandom());
+                    store.Save(fout, (Password ?? string.Empty).ToCharArray(), new SecureRandom());
                 }
                 PFXFileName = outfile;
             }
@@ -210,7 +191,7 @@ namespace BriroTor.Certificate
         public string[] CertificateFiles { get; set; }
 
         [Parameter]
-        public string CertificateDirectory { get; set; } = null;
+        public string CertificateDirectory { get; set; }
 
         protected override void ProcessRecord()
         {
@@ -240,8 +221,8 @@ namespace BriroTor.Certificate
                         // Alle CER-Dateien aus dem Verzeichnis einlesen
                         foreach (var file in Directory.GetFiles(CertificateDirectory))
                         {
-                            string extWithoutDot = Path.GetExtension(file).ToLowerInvariant();
-                            if (extWithoutDot == ".cer" || extWithoutDot == ".crt" || extWithoutDot == ".pem")
+                            string extension = Path.GetExtension(file).ToLowerInvariant();
+                            if (extension == ".cer" || extension == ".crt" || extension == ".pem")
                             {
                                 // Sicherstellen, dass die Datei nicht doppelt hinzugefügt wird
                                 if (!convertedCertificateFiles.Contains(file))

@@ -45,15 +45,13 @@ namespace BriroTor.Jvm
                     string home = Environment.GetEnvironmentVariable(variableName);
                     if (!string.IsNullOrEmpty(home) && Directory.Exists(home))
                     {
-                        string relativePath = "bin\\server\\jvm.dll";
-                        string candidate = Path.Combine(home, relativePath);
+                        string candidate = Path.Combine(home, "bin\\server\\jvm.dll");
                         if (File.Exists(candidate))
                         {
                             path = candidate;
                             break;
                         }
-                        relativePath = "bin\\client\\jvm.dll";
-                        candidate = Path.Combine(home, relativePath);
+                        candidate = Path.Combine(home, "bin\\client\\jvm.dll");
                         if (File.Exists(candidate))
                         {
                             path = candidate;
@@ -63,7 +61,7 @@ namespace BriroTor.Jvm
                 }
             }
 
-            if (!string.IsNullOrEmpty(path) & getJavaExePath)
+            if (!string.IsNullOrEmpty(path) && getJavaExePath)
             {
                 path = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(path)), javaExeName);
             }

@@ -1,6 +1,3 @@
-using Belveza.Security;
-using Belveza.Security.KeePass;
-
 namespace BriroTor.Tokens
 {
     public enum TokenDuplicateCheck
